@@ -20,7 +20,7 @@ public static class PasswordFallback
     {
         // The iteration count must equal the local constant, so the remote side cannot request a
         // weaker derivation.
-        if(challenge.Type!="fallback_challenge"||challenge.Iterations!=Iterations||challenge.Session is null||challenge.Fingerprint is null||challenge.Nonce is null||challenge.Key is null)
+        if(challenge.Type!="fallback_offer"||challenge.Iterations!=Iterations||challenge.Session is null||challenge.Fingerprint is null||challenge.Nonce is null||challenge.Key is null)
             throw new InvalidDataException("Desafio de senha inválido.");
         if(Convert.FromBase64String(challenge.Nonce).Length!=32)
             throw new InvalidDataException("Nonce inválido.");

@@ -50,3 +50,60 @@ public class LocalConsentTests
         Assert.Equal("EXPIRED",consent.State);
     }
 }
+
+public class PasswordFallbackTests
+{
+    const string password="senha-individual-longa";
+    static readonly byte[] salt=Enumerable.Range(1,32).Select(i=>(byte)i).ToArray();
+    static readonly byte[] verifier=PasswordFallback.Derive(password,salt);
+    readonly FakeTimeProvider clock=new();
+    readonly LocalConsent consent;
+    readonly Message offer;
+
+    public PasswordFallbackTests()
+    {
+        consent=new("sessao","FINGERPRINT",clock);
+        clock.Advance(TimeSpan.FromSeconds(30));
+        offer=consent.Timeout(true,salt)!;
+    }
+
+    [Fact]
+    public void TheRightPasswordAnswersTheOfferAndApproves()
+    {
+        Assert.NotNull(offer);
+        Assert.Null(consent.Timeout(true,salt));
+        Assert.Equal("WAITING_PASSWORD",consent.State);
+        Assert.True(consent.Verify(PasswordFallback.Answer(password,offer),verifier));
+        Assert.Equal("ACCEPTED",consent.State);
+        Assert.True(consent.Approved);
+    }
+
+    [Fact]
+    public void AWrongPasswordIsRefused()=>
+        Assert.False(consent.Verify(PasswordFallback.Answer("outra-senha-individual",offer),verifier));
+
+    [Fact]
+    public void AfterThreeFailedAttemptsIncludingOneNotBase64TheFourthEndsTheConsent()
+    {
+        Assert.False(consent.Verify("não é base64",verifier));
+        Assert.False(consent.Verify(Convert.ToBase64String(new byte[32]),verifier));
+        Assert.False(consent.Verify(null,verifier));
+        Assert.False(consent.Verify(PasswordFallback.Answer(password,offer),verifier));
+        Assert.Equal("ENDED",consent.State);
+    }
+
+    [Fact]
+    public void TheRightSignatureAfter90SecondsEndsTheConsent()
+    {
+        clock.Advance(TimeSpan.FromSeconds(90));
+        Assert.False(consent.Verify(PasswordFallback.Answer(password,offer),verifier));
+        Assert.Equal("ENDED",consent.State);
+    }
+
+    [Fact]
+    public void AnswerRefusesAWeakerOfferAndAShortPassword()
+    {
+        Assert.Throws<InvalidDataException>(()=>PasswordFallback.Answer(password,offer with{Iterations=1000}));
+        Assert.Throws<ArgumentException>(()=>PasswordFallback.Answer("curta",offer));
+    }
+}
