@@ -18,7 +18,7 @@ public class LocalConsentTests
     }
 
     [Fact]
-    public void AcceptFailsAt30SecondsOrAfterReject()
+    public void AcceptFailsAt30SecondsOrAfterRejectOrEnd()
     {
         var late=NewConsent();
         clock.Advance(TimeSpan.FromSeconds(30));
@@ -28,14 +28,10 @@ public class LocalConsentTests
         Assert.Equal("DECLINED",rejected.State);
         Assert.False(rejected.Accept());
         Assert.False(rejected.Approved);
-    }
-
-    [Fact]
-    public void EndEndsTheConsent()
-    {
-        var consent=NewConsent();
-        consent.End();
-        Assert.Equal("ENDED",consent.State);
+        var ended=NewConsent();
+        ended.End();
+        Assert.Equal("ENDED",ended.State);
+        Assert.False(ended.Accept());
     }
 
     [Fact]
@@ -79,14 +75,10 @@ public class PasswordFallbackTests
     }
 
     [Fact]
-    public void AWrongPasswordIsRefused()=>
-        Assert.False(consent.Verify(PasswordFallback.Answer("outra-senha-individual",offer),verifier));
-
-    [Fact]
-    public void AfterThreeFailedAttemptsIncludingOneNotBase64TheFourthEndsTheConsent()
+    public void AWrongPasswordOrANonBase64SignatureUsesAnAttemptAndTheFourthEndsTheConsent()
     {
+        Assert.False(consent.Verify(PasswordFallback.Answer("outra-senha-individual",offer),verifier));
         Assert.False(consent.Verify("não é base64",verifier));
-        Assert.False(consent.Verify(Convert.ToBase64String(new byte[32]),verifier));
         Assert.False(consent.Verify(null,verifier));
         Assert.False(consent.Verify(PasswordFallback.Answer(password,offer),verifier));
         Assert.Equal("ENDED",consent.State);
