@@ -72,7 +72,7 @@ public sealed class LocalConsent
         // After the offer, the password proof must arrive within 90 seconds.
         passwordExpires=time.GetUtcNow().AddSeconds(90);
         nonce=Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
-        return new("fallback_offer",null,null,Convert.ToBase64String(salt),null,nonce,null,Session,null,null,fingerprint,null,null,null,null,null,null,null,null,null,PasswordFallback.Iterations,null,null,null,null,null,null,null,null,null,null);
+        return new("fallback_offer",Key:Convert.ToBase64String(salt),Nonce:nonce,Session:Session,Fingerprint:fingerprint,Iterations:PasswordFallback.Iterations);
     }
 
     public bool Verify(string? signature,byte[] verifier)

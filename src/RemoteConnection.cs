@@ -58,7 +58,7 @@ public sealed class RemoteConnection:IDisposable
         // Signs the server nonce together with role and fingerprint, so the signature is valid
         // only for this challenge and identity.
         var signature=identity.SignData(Wire.Proof(challenge.Nonce,role,fingerprint),HashAlgorithmName.SHA256);
-        await Wire.Send(socket,new("hello",null,role,fingerprint,Convert.ToBase64String(signature),null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null),timeout.Token).ConfigureAwait(false);
+        await Wire.Send(socket,new("hello",Role:role,Key:fingerprint,Signature:Convert.ToBase64String(signature)),timeout.Token).ConfigureAwait(false);
         var registered=await Wire.Receive(socket,timeout.Token).ConfigureAwait(false);
         // A rejection code from the server is kept in the exception so ReconnectPolicy can decide
         // whether to retry.
@@ -128,7 +128,7 @@ public sealed class RemoteConnection:IDisposable
                 // Fails once no pong has arrived for the full Receive period.
                 if(Stopwatch.GetElapsedTime(Interlocked.Read(ref lastPong))>=timing.Receive)
                     throw new TimeoutException("Servidor não confirmou o heartbeat.");
-                await Send(new("ping",null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null,null),CancellationToken.None).ConfigureAwait(false);
+                await Send(new("ping"),CancellationToken.None).ConfigureAwait(false);
                 await Task.Delay(timing.Heartbeat,lifetime.Token).ConfigureAwait(false);
             }
         }
