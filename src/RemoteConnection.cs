@@ -54,11 +54,11 @@ public sealed class RemoteConnection:IDisposable
         await socket.ConnectAsync(server,timeout.Token).ConfigureAwait(false);
         var challenge=await Wire.Receive(socket,timeout.Token).ConfigureAwait(false);
         if(challenge.Type!="challenge"||challenge.Nonce is null)throw new InvalidDataException("Servidor inválido.");
-        var fingerprint=Convert.ToBase64String(identity.ExportSubjectPublicKeyInfo());
-        // Signs the server nonce together with role and fingerprint, so the signature is valid
+        var publicKey=Convert.ToBase64String(identity.ExportSubjectPublicKeyInfo());
+        // Signs the server nonce together with role and public key, so the signature is valid
         // only for this challenge and identity.
-        var signature=identity.SignData(Wire.Proof(challenge.Nonce,role,fingerprint),HashAlgorithmName.SHA256);
-        await Wire.Send(socket,new("hello",Role:role,Key:fingerprint,Signature:Convert.ToBase64String(signature)),timeout.Token).ConfigureAwait(false);
+        var signature=identity.SignData(Wire.Proof(challenge.Nonce,role,publicKey),HashAlgorithmName.SHA256);
+        await Wire.Send(socket,new("hello",Role:role,Key:publicKey,Signature:Convert.ToBase64String(signature)),timeout.Token).ConfigureAwait(false);
         var registered=await Wire.Receive(socket,timeout.Token).ConfigureAwait(false);
         // A rejection code from the server is kept in the exception so ReconnectPolicy can decide
         // whether to retry.
