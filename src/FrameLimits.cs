@@ -1,5 +1,4 @@
 namespace Syrivan.Protocol;
-using System.Text.Json;
 
 /// <summary>
 /// Walks the JPEG marker segments from the start-of-image marker until the first baseline, extended

@@ -1,5 +1,4 @@
 namespace Syrivan.Protocol;
-using System.Text.Json;
 
 public static class RemoteInteraction
 {
