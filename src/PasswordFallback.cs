@@ -1,7 +1,6 @@
 namespace Syrivan.Protocol;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 
 public static class PasswordFallback
 {
