@@ -42,7 +42,7 @@ public sealed class LocalConsent
         this.fingerprint=fingerprint;
         time=clock??TimeProvider.System;
         // The 30-second consent window starts at construction.
-        created=(clock??TimeProvider.System).GetUtcNow();
+        created=time.GetUtcNow();
         Session=session;State="PENDING";
     }
     public string Session{get;}
